@@ -4,8 +4,8 @@ using System.Collections;
 namespace ZugUtility
 {
     /// <summary>
-    /// Option table parsed from "key=value" arguments. Bare arguments are stored as "true" under
-    /// their original case.
+    /// Option table parsed from "key=value" arguments. Bare arguments are stored as "true",
+    /// lowercased as keys are.
     /// </summary>
     internal class ProgramOptions
     {
@@ -20,7 +20,7 @@ namespace ZugUtility
 
         public bool IsSet(string opt)
         {
-            // Lowercases the lookup, so a bare argument with capitals such as "-H" never matches.
+            // Lowercases the lookup, as Parse lowercases every key, so "-H" matches "-h".
             return _opts.Contains(opt.ToLower());
         }
 
@@ -67,7 +67,7 @@ namespace ZugUtility
                 var split = argument.IndexOf('=');
                 if (split == -1)
                 {
-                    opts[argument] = "true";
+                    opts[argument.ToLower()] = "true";
                 }
                 else
                 {
