@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ZugAPI.Tests
@@ -57,7 +58,7 @@ namespace ZugAPI.Tests
         public void LogReachesTheHarness()
         {
             string[] output = Run(Zug, "--", "mono", Utility, "log", "info", "hello there");
-            Assert.Contains(output, line => System.Text.RegularExpressions.Regex.IsMatch(line, @"^info, \[\d+:ZugUtility\]: Message : hello there$"));
+            Assert.Contains(output, line => Regex.IsMatch(line, @"^info, \[\d+:ZugUtility\]: Message : hello there$"));
         }
 
         [Fact]
