@@ -68,11 +68,13 @@ namespace ZUG
                         command.Parameters.AddWithValue("@pid", Environment.ProcessId.ToString());
                         command.ExecuteNonQuery();
                         command.CommandText = "Insert Into ContextVariable (ProcessId, Name, Value) values (@pid, @name, @value)";
+                        SQLiteParameter name = command.Parameters.AddWithValue("@name", null);
+                        SQLiteParameter value = command.Parameters.AddWithValue("@value", null);
                         foreach (string assignment in assignments)
                         {
                             int equals = assignment.IndexOf('=');
-                            command.Parameters.AddWithValue("@name", assignment.Substring(0, equals));
-                            command.Parameters.AddWithValue("@value", assignment.Substring(equals + 1));
+                            name.Value = assignment.Substring(0, equals);
+                            value.Value = assignment.Substring(equals + 1);
                             command.ExecuteNonQuery();
                         }
                     }

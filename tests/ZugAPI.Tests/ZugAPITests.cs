@@ -26,14 +26,9 @@ namespace ZugAPI.Tests
         }
 
         [Fact]
-        public void GetContextVarOfMissingNameIsNull()
-        {
-            Assert.Null(_api.GetContextVar(_name));
-        }
-
-        [Fact]
         public void AlterContextVarChangesOnlyExistingNames()
         {
+            // A missing name stays missing, and GetContextVar gives null for it.
             _api.AlterContextVar(_name, "1");
             Assert.Null(_api.GetContextVar(_name));
             _api.SetContextVar(_name, "1");
