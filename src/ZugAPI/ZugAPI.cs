@@ -348,7 +348,7 @@ namespace ZugAPI
         /// <summary>
         /// Walks up the parent chain from this process until a process named "ZUG"
         /// (case-insensitive) is found. If none exists the walk ends when a parent lookup throws,
-        /// for example at a PID that has exited.
+        /// for example at a PID that has exited, or at a process that is its own parent.
         /// </summary>
         private void SetHarnessAndChildPId()
         {
@@ -375,6 +375,10 @@ namespace ZugAPI
                         // ZUG's direct child.
                         cpid = currentPId;
                         currentPId = GetParentPId(currentPId);
+                        if (currentPId == cpid)
+                        {
+                            throw new Exception("Process " + cpid + " is its own parent");
+                        }
                         pr = Process.GetProcessById(currentPId);
                     }
                 } while (!found);
@@ -474,6 +478,7 @@ namespace ZugAPI
             catch (SocketException socketException)
             {
                 Console.WriteLine("Unable to connect to socket : " + socketException.ToString());
+                sock.Close();
                 throw socketException;
             }
 
