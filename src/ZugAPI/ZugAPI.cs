@@ -159,11 +159,9 @@ namespace ZugAPI
         //For making a string value readble for DB
         public static string Quotedstring(string src)
         {
-            string srcqd = string.Empty;
             // Doubles embedded single quotes so the value stays one SQL string literal; "it's"
             // becomes 'it''s'. Throws on null src.
-            srcqd = "'" + src.Replace("'", "''") + "'";
-            return srcqd;
+            return "'" + src.Replace("'", "''") + "'";
         }
 
         public void SetContextVar(string name, string value)
@@ -222,8 +220,7 @@ namespace ZugAPI
                     using (SQLiteCommand command = conn.CreateCommand())
                     {
                         command.CommandText = "Select value From " + _tableName + " Where ProcessId=" + Quotedstring(pid.ToString()) + " And Name=" + Quotedstring(name);
-                        string result = (string)command.ExecuteScalar();
-                        return result;
+                        return (string)command.ExecuteScalar();
                     }
                 }
                 catch (Exception exception)
@@ -399,8 +396,7 @@ namespace ZugAPI
                 using (var mo = new ManagementObject("win32_process.handle='" + processId.ToString() + "'"))
                 {
                     mo.Get();
-                    int pid = Convert.ToInt32(mo["ParentProcessId"]);
-                    return pid;
+                    return Convert.ToInt32(mo["ParentProcessId"]);
                 }
             }
             catch (Exception e)
